@@ -80,9 +80,9 @@ namespace CyberDefenseCenter
         }
         public static char[] invalidPathChars;
         /// <summary>
-        /// Builds the HTML body and saves it to disk, but only when the SendEmail setting is true;
-        /// the recipients, CC and attachments are collected into the message here but no send call
-        /// is made.
+        /// Builds the HTML body, saves the digest to disk and mails it to the recipients and CC,
+        /// with the attachments, through the SMTP server of the mailSettings section, but only
+        /// when the SendEmail setting is true.
         /// </summary>
         public static void SendEmail(string Content, string Subject, ArrayList AttachedFiles, string EmailReceipients, string EmailCC, bool isErrorFound, List<CyberDefenseCenterModel> lstCyberDefenseCenter, List<string> lstDistinctType)
         {
@@ -100,6 +100,11 @@ namespace CyberDefenseCenter
                     message.Subject = Subject;
                     message.From = new MailAddress(ConfigurationManager.AppSettings["EmailSender"]);
                     message.IsBodyHtml = true;
+                    message.To.Add(EmailReceipients);
+                    if (!string.IsNullOrEmpty(EmailCC))
+                    {
+                        message.CC.Add(EmailCC);
+                    }
                     if (AttachedFiles != null)
                     {
                         if (AttachedFiles.Count > 0)
@@ -128,11 +133,12 @@ namespace CyberDefenseCenter
                                        "                                       </body>\r\n" +
                                        "                                       </html>";
                         body = body.Replace("xxxxcontentxxxx", Content);
+                        message.Body = body;
                     }
                     else
                     {
-                        // With no items, or no template, the body stays empty and no page is
-                        // written.
+                        // With no items, or no template, the body stays empty: no page is
+                        // written and no mail is sent.
                         if (lstCyberDefenseCenter != null && lstCyberDefenseCenter.Count > 0)
                         {
                             string templateFile = AppDomain.CurrentDomain.BaseDirectory + "\\EmailTemplate\\EmailTemplate.html";
@@ -184,6 +190,13 @@ namespace CyberDefenseCenter
                             }
                         }
                     }
+                    if (!string.IsNullOrEmpty(message.Body))
+                    {
+                        using (SmtpClient smtp = new SmtpClient())
+                        {
+                            smtp.Send(message);
+                        }
+                    }
 
                 }
 
@@ -191,7 +204,7 @@ namespace CyberDefenseCenter
             catch (Exception ex)
             {
                 // Failures are only logged, never rethrown, so the caller cannot tell that no page
-                // was produced.
+                // was produced or no mail was sent.
                 WriteToFile((ex.Message == null ? string.Empty : ex.Message.ToString()));
                 WriteToFile((ex.StackTrace == null ? string.Empty : ex.StackTrace.ToString()));
             }

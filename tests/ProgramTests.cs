@@ -1,9 +1,12 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net.Mail;
 using System.Security;
 using System.Text;
+using netDumbster.smtp;
 using Xunit;
 
 namespace CyberDefenseCenter.Tests
@@ -39,9 +42,19 @@ namespace CyberDefenseCenter.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(Page));
             File.WriteAllText(Page, "earlier run");
 
-            Run();
+            SmtpMessage mail;
+            using (SimpleSmtpServer smtp = SimpleSmtpServer.Start(new SmtpClient().Port))
+            {
+                Run();
+                mail = Assert.Single(smtp.ReceivedEmail);
+            }
 
             string page = File.ReadAllText(Page);
+            Assert.Equal("cdc@example.com", mail.FromAddress.Address);
+            Assert.Equal("team@example.com", mail.Headers["To"]);
+            Assert.Equal("manager@example.com", mail.Headers["Cc"]);
+            Assert.Equal("Daily News", mail.Subject);
+            Assert.Equal(page.TrimEnd(), mail.MessageParts[0].BodyData.TrimEnd());
             int[] at = new[] { "Vulnerability:", "Patch", "Fix", "Malware:", "Loader" }.Select(s => page.IndexOf(s)).ToArray();
             Assert.True(at[0] >= 0 && at.SequenceEqual(at.OrderBy(i => i)), page);
             Assert.Equal(page.IndexOf("Malware:"), page.LastIndexOf("Malware:"));
@@ -52,6 +65,34 @@ namespace CyberDefenseCenter.Tests
             Assert.DoesNotContain("Yesterday", page);
             Assert.DoesNotContain("OldFile", page);
             Assert.DoesNotContain("earlier run", page);
+        }
+
+        [Fact]
+        public void DigestPageStaysAndTheFailureIsLoggedWhenNoMailServerAnswers()
+        {
+            WriteXlsx("news.xlsx", Header, Row(DateTime.Today, "Malware", "Loader"));
+
+            Run();
+
+            Assert.Contains("Loader summary", File.ReadAllText(Page));
+            Assert.Contains("at System.Net.Mail.SmtpClient.Send", Log());
+        }
+
+        [Fact]
+        public void ErrorNoticeMailsTheGreetingAroundTheContentWithoutAnEmptyCc()
+        {
+            SmtpMessage mail;
+            using (SimpleSmtpServer smtp = SimpleSmtpServer.Start(new SmtpClient().Port))
+            {
+                LogWriter.SendEmail("The news could not be read.", "Notice", new ArrayList(), "a@example.com,b@example.com", "", true, null, null);
+                mail = Assert.Single(smtp.ReceivedEmail);
+            }
+
+            Assert.Equal(new[] { "a@example.com", "b@example.com" }, mail.ToAddresses.Select(a => a.Address));
+            Assert.Null(mail.Headers["Cc"]);
+            Assert.Equal("Notice", mail.Subject);
+            Assert.Contains("<p>Hello All,</p>", mail.MessageParts[0].BodyData);
+            Assert.Contains("<p>The news could not be read.</p>", mail.MessageParts[0].BodyData);
         }
 
         [Fact]
@@ -107,6 +148,7 @@ namespace CyberDefenseCenter.Tests
 
             Assert.False(File.Exists(Page));
             Assert.Contains("Email Template file not present in the relevant folder", Log());
+            Assert.DoesNotContain("SmtpClient", Log());
         }
 
         static void Run()
@@ -131,7 +173,7 @@ namespace CyberDefenseCenter.Tests
         static string WriteXlsx(string name, params object[][] rows)
         {
             const string Ns = "xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"";
-            const string Rel = "<Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/";
+            const string Rel = "<Relationship Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/";
             var sheet = new StringBuilder();
             foreach (object[] row in rows)
             {
@@ -148,8 +190,8 @@ namespace CyberDefenseCenter.Tests
             using (var zip = new ZipArchive(File.Create(path), ZipArchiveMode.Create))
             {
                 Add(zip, "[Content_Types].xml", "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/><Default Extension=\"xml\" ContentType=\"application/xml\"/><Override PartName=\"/xl/workbook.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml\"/></Types>");
-                Add(zip, "_rels/.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">" + Rel + "officeDocument\" Target=\"xl/workbook.xml\"/></Relationships>");
-                Add(zip, "xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">" + Rel + "worksheet\" Target=\"worksheets/sheet1.xml\"/></Relationships>");
+                Add(zip, "_rels/.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">" + Rel + "officeDocument\" Id=\"rId1\" Target=\"xl/workbook.xml\"/></Relationships>");
+                Add(zip, "xl/_rels/workbook.xml.rels", "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">" + Rel + "worksheet\" Id=\"rId1\" Target=\"worksheets/sheet1.xml\"/>" + Rel + "styles\" Id=\"rId2\" Target=\"styles.xml\"/></Relationships>");
                 Add(zip, "xl/workbook.xml", "<workbook " + Ns + " xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"><sheets><sheet name=\"News\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>");
                 Add(zip, "xl/styles.xml", "<styleSheet " + Ns + "><cellXfs count=\"2\"><xf numFmtId=\"0\"/><xf numFmtId=\"14\" applyNumberFormat=\"1\"/></cellXfs></styleSheet>");
                 Add(zip, "xl/worksheets/sheet1.xml", "<worksheet " + Ns + "><sheetData>" + sheet + "</sheetData></worksheet>");
