@@ -205,8 +205,8 @@ namespace CyberDefenseCenter
             {
                 // Failures are only logged, never rethrown, so the caller cannot tell that no page
                 // was produced or no mail was sent.
-                WriteToFile((ex.Message == null ? string.Empty : ex.Message.ToString()));
-                WriteToFile((ex.StackTrace == null ? string.Empty : ex.StackTrace.ToString()));
+                WriteToFile(ex.Message == null ? string.Empty : ex.Message);
+                WriteToFile(ex.StackTrace == null ? string.Empty : ex.StackTrace);
             }
         }
 

@@ -80,8 +80,8 @@ namespace CyberDefenseCenter
             }
             catch (Exception ex)
             {
-                LogWriter.WriteToFile((ex.Message == null ? string.Empty : ex.Message.ToString()));
-                LogWriter.WriteToFile((ex.StackTrace == null ? string.Empty : ex.StackTrace.ToString()));
+                LogWriter.WriteToFile(ex.Message == null ? string.Empty : ex.Message);
+                LogWriter.WriteToFile(ex.StackTrace == null ? string.Empty : ex.StackTrace);
             }
         }
 
